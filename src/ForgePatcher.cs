@@ -114,8 +114,8 @@ namespace DaldaDor
                     { offsetRefPos, BitConverter.GetBytes(oldOffset) }
                 };
                 // The restore point is written before any byte of the archive changes. If a
-                // restore file already exists it is kept, so it still holds the values from before
-                // the first patch.
+                // restore file already exists, it still holds the values from before the first
+                // patch.
                 SaveRestorePoint(restorePath, originalLength, originals);
 
                 fs.Position = sizeFieldPos;
@@ -258,8 +258,21 @@ namespace DaldaDor
         // YARDIMCI METOTLAR
         private static void SaveRestorePoint(string restorePath, long originalLength, Dictionary<long, byte[]> originalBytes)
         {
-            // Returning early here keeps the oldest original values across repeated patches.
-            if (File.Exists(restorePath)) return;
+            // An existing restore point keeps its length and the oldest original values; positions
+            // it does not hold yet, such as another entry's index fields, are added to it.
+            if (File.Exists(restorePath))
+            {
+                using (var restoreReader = new BinaryReader(File.OpenRead(restorePath)))
+                {
+                    originalLength = restoreReader.ReadInt64();
+                    var originalsCount = restoreReader.ReadInt32();
+                    for (var i = 0; i < originalsCount; i++)
+                    {
+                        var pos = restoreReader.ReadInt64();
+                        originalBytes[pos] = restoreReader.ReadBytes(restoreReader.ReadInt32());
+                    }
+                }
+            }
 
             using (var restoreFs = new FileStream(restorePath, FileMode.Create, FileAccess.Write))
             using (var restoreWriter = new BinaryWriter(restoreFs))

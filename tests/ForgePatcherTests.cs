@@ -101,9 +101,13 @@ namespace DaldaDor.Tests
         }
 
         [Fact]
-        public void RestoreForgeGivesBackOriginalAfterOneOrTwoPatches()
+        public void RestoreForgeGivesBackOriginalAfterOneOrMorePatches()
         {
+            const uint id2 = 0x0DEFACED;
             var original = Archive32();
+            Put(original, 0, 64);
+            Put(original, 8, unchecked((int)id2));
+            Put(original, 12, 24);
             var path = Write(original);
             Assert.False(ForgePatcher.RestoreForge(path));
 
@@ -113,6 +117,7 @@ namespace DaldaDor.Tests
 
             ForgePatcher.ApplyPatch(path, Magic, Id32, false);
             ForgePatcher.ApplyPatch(path, Magic.Concat(new byte[] { 1, 2 }).ToArray(), Id32, false);
+            ForgePatcher.ApplyPatch(path, Magic, id2, false);
             Assert.True(ForgePatcher.RestoreForge(path));
             Assert.Equal(original, File.ReadAllBytes(path));
             Assert.False(File.Exists(path + ".restore"));
