@@ -72,6 +72,12 @@ namespace DaldaDor
 
                 // Sadece ID (2048) doğrulamasıyla offset işaretçisini bul
                 long offsetRefPos = FindValidatedOffsetPointer(fs, oldOffset, 2048);
+                // After an earlier patch the pointer names the header copy appended later on.
+                while (offsetRefPos == -1 && (fileDataStringPos = FindPatternFrom(fs, Encoding.ASCII.GetBytes("FILEDATAGame Bootstrap"), fileDataStringPos + 1)) != -1)
+                {
+                    oldOffset = (int)fileDataStringPos;
+                    offsetRefPos = FindValidatedOffsetPointer(fs, oldOffset, 2048);
+                }
                 if (offsetRefPos == -1) throw new Exception("Hata: Err4");
 
                 // The length field is 12 bytes after the offset pointer; the ID check reads 8

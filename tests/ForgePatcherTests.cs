@@ -98,6 +98,9 @@ namespace DaldaDor.Tests
             Put(expected, 80, original.Length);
             Put(expected, 92, 50);
             Assert.Equal(expected, File.ReadAllBytes(path));
+
+            ForgePatcher.ApplyPatch(path, content, 2048, false);
+            Assert.Equal(expected.Length, BitConverter.ToInt32(File.ReadAllBytes(path), 80));
         }
 
         [Fact]
