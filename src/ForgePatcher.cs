@@ -84,25 +84,25 @@ namespace DaldaDor
                 // bytes after it.
                 long lengthRefPos = offsetRefPos + 12;
                 fs.Position = lengthRefPos;
-                int originalLength2 = reader.ReadInt32();
+                int originalRefLength = reader.ReadInt32();
 
                 // The gap between the two stored sizes is kept when writing the new values. For
-                // example, sizes 100 and 120 with new content of 50 give newOffsetValue 70, newZip
-                // 50 and newZlength 100.
-                int sizeDiff = Math.Abs(originalLength2 - originalSize);
-                int newOffsetValue, newZip, newZlength;
+                // example, sizes 100 and 120 with new content of 50 give newSizeFieldValue 70,
+                // newRefLength 50 and oldHeaderSize 100.
+                int sizeDiff = Math.Abs(originalRefLength - originalSize);
+                int newSizeFieldValue, newRefLength, oldHeaderSize;
 
-                if (originalLength2 <= originalSize)
+                if (originalRefLength <= originalSize)
                 {
-                    newOffsetValue = newSize + sizeDiff;
-                    newZip = newSize;
-                    newZlength = originalLength2;
+                    newSizeFieldValue = newSize + sizeDiff;
+                    newRefLength = newSize;
+                    oldHeaderSize = originalRefLength;
                 }
                 else
                 {
-                    newOffsetValue = newSize;
-                    newZip = newSize + sizeDiff;
-                    newZlength = originalSize;
+                    newSizeFieldValue = newSize;
+                    newRefLength = newSize + sizeDiff;
+                    oldHeaderSize = originalSize;
                 }
 
                 fs.Position = oldOffset;
@@ -111,11 +111,11 @@ namespace DaldaDor
                 // changed to the new length before the header is copied to the end.
                 byte[] fileHeader = ReadFileDataHeader(reader, HEADER_TERMINATOR, hasDataMagic);
 
-                ReplaceBytesInMemory(fileHeader, BitConverter.GetBytes(newZlength), BitConverter.GetBytes(newSize));
+                ReplaceBytesInMemory(fileHeader, BitConverter.GetBytes(oldHeaderSize), BitConverter.GetBytes(newSize));
 
                 var originals = new Dictionary<long, byte[]>
                 {
-                    { lengthRefPos, BitConverter.GetBytes(originalLength2) },
+                    { lengthRefPos, BitConverter.GetBytes(originalRefLength) },
                     { sizeFieldPos, BitConverter.GetBytes(originalSize) },
                     { offsetRefPos, BitConverter.GetBytes(oldOffset) }
                 };
@@ -125,10 +125,10 @@ namespace DaldaDor
                 SaveRestorePoint(restorePath, originalLength, originals);
 
                 fs.Position = sizeFieldPos;
-                writer.Write(newOffsetValue);
+                writer.Write(newSizeFieldValue);
 
                 fs.Position = lengthRefPos;
-                writer.Write(newZip);
+                writer.Write(newRefLength);
 
                 // The new header and content go at the current end, and the offset pointer is
                 // written last, after the data exists.
