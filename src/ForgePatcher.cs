@@ -149,7 +149,7 @@ namespace DaldaDor
         {
             int idSize = use64Bit ? 8 : 4;
             // The offset field sits 8 bytes before the ID in both the 32-bit and 64-bit layouts.
-            int offsetDiff = -(2 * 4);
+            int offsetDiff = -8;
             int newSize = newFileContent.Length;
 
             using (var fs = new FileStream(forgePath, FileMode.Open, FileAccess.ReadWrite))
@@ -179,7 +179,6 @@ namespace DaldaDor
                 long secondSizePos = FindSecondOccurrenceInt(fs, oldFileSize, sizePosition);
 
                 byte[] fileHeader = null;
-                Dictionary<long, byte[]> originals;
 
                 // Only 32-bit archives get a copied FILEDATA header in front of the appended
                 // content; 64-bit entries point straight at the raw content.
@@ -192,7 +191,7 @@ namespace DaldaDor
                 }
 
                 // Yedekleme noktası
-                originals = new Dictionary<long, byte[]>
+                var originals = new Dictionary<long, byte[]>
                 {
                     { sizePosition, BitConverter.GetBytes(oldFileSize) },
                     { offsetPosition, use64Bit ? BitConverter.GetBytes(oldFileOffset) : BitConverter.GetBytes((int)oldFileOffset) }
@@ -376,7 +375,7 @@ namespace DaldaDor
                         if (!use64Bit)
                         {
                             fs.Position = relOffset;
-                            byte[] headerCheck = reader.ReadBytes(8);
+                            byte[] headerCheck = reader.ReadBytes(FILEDATA_MAGIC.Length);
                             if (StartsWith(headerCheck, FILEDATA_MAGIC))
                                 return foundPos;
                         }
